@@ -1217,7 +1217,7 @@ internal sealed class MainForm : Form
             return;
         }
 
-        // A negative Index marks a batch-level update, which carries only StatusText and
+        // A negative Index marks a batch-level update, which carries only Message and
         // OverallPercent. Zero or more targets one queued item.
         if (update.Index >= 0)
         {
@@ -1327,9 +1327,9 @@ internal sealed class MainForm : Form
         }
         else
         {
-            if (!string.IsNullOrWhiteSpace(update.StatusText))
+            if (!string.IsNullOrWhiteSpace(update.Message))
             {
-                SetStatus(update.StatusText, Theme.Accent);
+                SetStatus(update.Message, Theme.Accent);
             }
         }
 

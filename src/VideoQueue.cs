@@ -4,16 +4,6 @@ using System.IO;
 
 namespace VfcNxt
 {
-    internal enum VideoItemState
-    {
-        Queued,
-        Analyzing,
-        Converting,
-        Done,
-        Failed,
-        Canceled
-    }
-
     /// <summary>
     /// One queue row. Path, name and extension are fixed at construction. Media details start at
     /// zero or null, and the text properties treat those as unknown and leave them out.
