@@ -61,7 +61,7 @@ public class ConvertTests
     }
 
     [Fact]
-    public void Escape_CancelsTheRunningConversion()
+    public void ClosingAsksFirst_EscapeCancelsTheRunningConversion()
     {
         using var scratch = new Scratch();
         Ui.WithForm(new[] { scratch.Clip("long.avi", 30, "1280x720") }, form =>
@@ -69,6 +69,10 @@ public class ConvertTests
             var card = Ui.Find<FileCard>(form);
             Ui.Find<AccentButton>(form).PerformClick();
             Ui.Pump(() => card.Item.Progress > 0);
+            Ui.OnDialog(box => Ui.DialogButton(box, "No").PerformClick());
+            form.Close();
+            Assert.True(form.Visible);
+            Assert.Equal("Cancel conversion", Ui.Find<AccentButton>(form).Text);
             Ui.Key(form, Keys.Escape);
             Ui.Pump(() => Ui.Find<AccentButton>(form).Text.StartsWith("Convert to"));
 
