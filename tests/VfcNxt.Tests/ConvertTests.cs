@@ -89,7 +89,7 @@ public class ConvertTests
         var tools = Directory.CreateDirectory(scratch.PathOf("tools")).FullName;
         var log = Path.Combine(tools, "shown.txt");
         File.WriteAllText(Path.Combine(tools, "explorer.exe"), "#!/bin/sh\necho \"$*\" >> \"" + log + "\"\n");
-        Scratch.Ffmpeg("+x \"" + Path.Combine(tools, "explorer.exe") + "\"", "chmod");
+        Scratch.Run("chmod", "+x \"" + Path.Combine(tools, "explorer.exe") + "\"");
         var path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", tools + ":" + path);
         try

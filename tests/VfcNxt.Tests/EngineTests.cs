@@ -70,7 +70,7 @@ public class EngineTests
     {
         using var scratch = new Scratch();
         var wav = scratch.PathOf("tone.wav");
-        Scratch.Ffmpeg("-v error -f lavfi -i sine=frequency=440 -t 1 \"" + wav + "\"");
+        Scratch.Run("ffmpeg", "-v error -f lavfi -i sine=frequency=440 -t 1 \"" + wav + "\"");
         var updates = new Updates();
 
         var summary = Convert(new[] { scratch.PathOf("gone.mp4"), scratch.Text("fake.mp4"), wav }, "mp4_h264", updates);
