@@ -38,9 +38,9 @@ namespace VfcNxt
         private static string Vp8(int q) => "-b:v " + Pick(q, "4M", "2M", "1M") + " -pix_fmt yuv420p";
         private static string ProRes(int q) => "-profile:v " + Pick(q, "3", "2", "1") + " -pix_fmt yuv422p10le";
         /// <summary>
-        /// The quality level is ignored: profile 4 and 10-bit 4:4:4 are used at every level.
+        /// The quality level is ignored: profile 4 and 10-bit 4:4:4 with alpha are used at every level.
         /// </summary>
-        private static string ProRes4444(int q) => "-profile:v 4 -pix_fmt yuv444p10le";
+        private static string ProRes4444(int q) => "-profile:v 4 -pix_fmt yuva444p10le";
         private static string DnxHd(int q) => "-profile:v " + Pick(q, "dnxhr_hq", "dnxhr_sq", "dnxhr_lb") + " -pix_fmt yuv422p";
         private static string Mpeg4(int q) => "-q:v " + Pick(q, "2", "4", "6") + " -pix_fmt yuv420p";
         private static string Xvid(int q) => "-q:v " + Pick(q, "2", "4", "6") + " -pix_fmt yuv420p";

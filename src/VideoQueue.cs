@@ -96,7 +96,7 @@ namespace VfcNxt
                     var detail = Error ?? "Conversion failed.";
                     // Long errors are cut to 73 characters plus an ellipsis, 74 in all. A
                     // 100-character message keeps its first 73.
-                    return detail.Length > 76 ? detail.Substring(0, 73) + "…" : detail;
+                    return detail.Length > 74 ? detail.Substring(0, 73) + "…" : detail;
                 }
                 if (State == VideoItemState.Canceled) return "Conversion canceled";
                 if (State == VideoItemState.Done && !string.IsNullOrEmpty(OutputPath))

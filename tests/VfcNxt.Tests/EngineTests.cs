@@ -66,6 +66,19 @@ public class EngineTests
     }
 
     [Fact]
+    public void ProRes4444_KeepsTheSourceAlpha()
+    {
+        using var scratch = new Scratch();
+        var clip = scratch.PathOf("alpha.mov");
+        Scratch.Run("ffmpeg", "-v error -f lavfi -i testsrc=size=320x240:rate=25,format=rgba -t 1 -c:v qtrle \"" + clip + "\"");
+
+        Assert.Equal(1, Convert(new[] { clip }, "mov_prores4444").Succeeded);
+
+        var output = scratch.PathOf("alpha (converted).mov");
+        Assert.StartsWith("yuva", Scratch.Run("ffprobe", "-v error -select_streams v:0 -show_entries stream=pix_fmt -of csv=p=0 \"" + output + "\""));
+    }
+
+    [Fact]
     public void FailedFiles_GetTheirReason()
     {
         using var scratch = new Scratch();

@@ -32,9 +32,9 @@ public class RulesTests
 
         item.State = VideoItemState.Failed;
         Assert.Equal("Conversion failed.", item.SubText);
-        item.Error = new string('x', 76);
+        item.Error = new string('x', 74);
         Assert.Equal(item.Error, item.SubText);
-        item.Error = new string('x', 77);
+        item.Error = new string('x', 75);
         Assert.Equal(new string('x', 73) + "…", item.SubText);
 
         item.State = VideoItemState.Canceled;
