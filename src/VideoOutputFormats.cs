@@ -111,6 +111,10 @@ namespace VfcNxt
         private static string Vorbis(int q) => "-q:a " + Pick(q, "6", "5", "4");
         private static string Mp3(int q) => "-b:a " + Pick(q, "192k", "160k", "128k");
         /// <summary>
+        /// Resamples to 44.1 kHz, as the SWF muxer takes no 48 kHz audio; only the SWF entry uses this.
+        /// </summary>
+        private static string Mp3Swf(int q) => "-b:a " + Pick(q, "192k", "160k", "128k") + " -ar 44100";
+        /// <summary>
         /// Resamples to 48 kHz whatever the source rate is.
         /// </summary>
         private static string Mp2(int q) => "-b:a " + Pick(q, "192k", "160k", "128k") + " -ar 48000";
@@ -235,7 +239,7 @@ namespace VfcNxt
             F("nut_ffv1", "NUT FFV1", "NUT · FFV1 lossless  (.nut)", ".nut", "nut", "ffv1", Ffv1, "flac", Flac, "Experimental NUT lossless container"),
             F("wtv", "WTV", "WTV · MPEG-2  (.wtv)", ".wtv", "wtv", "mpeg2video", Mpeg2, "mp2", Mp2, "Windows Media Center WTV"),
             F("dv", "DV", "DV · DV video  (.dv)", ".dv", "dv", "dvvideo", DvVideo, "pcm_s16le", PcmStereo, "Standard definition DV tape video", null, "scale=720:576,setsar=1", 25),
-            F("swf", "SWF", "SWF · Sorenson Spark  (.swf)", ".swf", "swf", "flv", Flv1, "libmp3lame", Mp3, "Flash SWF animation with video"),
+            F("swf", "SWF", "SWF · Sorenson Spark  (.swf)", ".swf", "swf", "flv", Flv1, "libmp3lame", Mp3Swf, "Flash SWF animation with video"),
             F("rm", "RealMedia", "RM · RealVideo 2  (.rm)", ".rm", "rm", "rv20", Rv20, "ac3", Ac3, "Classic RealMedia video"),
             F("roq", "RoQ", "ROQ · id RoQ  (.roq)", ".roq", "roq", "roqvideo", RoqVideo, null, null, "id Software RoQ game video", null, "scale=320:240", 30),
 

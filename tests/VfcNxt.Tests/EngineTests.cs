@@ -79,6 +79,16 @@ public class EngineTests
     }
 
     [Fact]
+    public void Swf_TakesA48kHzSource()
+    {
+        using var scratch = new Scratch();
+        var clip = scratch.PathOf("phone.mp4");
+        Scratch.Run("ffmpeg", "-v error -f lavfi -i testsrc=size=320x240:rate=25 -f lavfi -i sine=sample_rate=48000 -t 1 \"" + clip + "\"");
+
+        Assert.Equal(1, Convert(new[] { clip }, "swf").Succeeded);
+    }
+
+    [Fact]
     public void FailedFiles_GetTheirReason()
     {
         using var scratch = new Scratch();
