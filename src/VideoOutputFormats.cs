@@ -113,7 +113,7 @@ namespace VfcNxt
         /// <summary>
         /// Resamples to 44.1 kHz, as the SWF muxer takes no 48 kHz audio; only the SWF entry uses this.
         /// </summary>
-        private static string Mp3Swf(int q) => "-b:a " + Pick(q, "192k", "160k", "128k") + " -ar 44100";
+        private static string Mp3Swf(int q) => Mp3(q) + " -ar 44100";
         /// <summary>
         /// Resamples to 48 kHz whatever the source rate is.
         /// </summary>
