@@ -128,14 +128,14 @@ namespace VfcNxt
                 string temp = target + "." + Guid.NewGuid().ToString("N") + ".tmp";
                 try
                 {
-                    using (DeflateStream gzip = new DeflateStream(resource, CompressionMode.Decompress))
+                    using (DeflateStream inflated = new DeflateStream(resource, CompressionMode.Decompress))
                     using (FileStream output = new FileStream(temp, FileMode.CreateNew,
                         FileAccess.Write, FileShare.None, 1 << 17, FileOptions.SequentialScan))
                     {
                         // 1 << 17 = 131,072 bytes, which matches the file stream's buffer size.
                         byte[] buffer = new byte[1 << 17];
                         int read;
-                        while ((read = gzip.Read(buffer, 0, buffer.Length)) > 0)
+                        while ((read = inflated.Read(buffer, 0, buffer.Length)) > 0)
                         {
                             output.Write(buffer, 0, read);
                         }
