@@ -92,9 +92,9 @@ namespace VfcNxt
                 catch (Exception ex)
                 {
                     summary.Failed++;
-                    string clean1 = CleanError(ex.Message);
-                    if (summary.FirstError == null) summary.FirstError = clean1;
-                    ReportFailure(progress, item, clean1, completedBefore, summary);
+                    string readError = CleanError(ex.Message);
+                    if (summary.FirstError == null) summary.FirstError = readError;
+                    ReportFailure(progress, item, readError, completedBefore, summary);
                     continue;
                 }
 
@@ -119,9 +119,9 @@ namespace VfcNxt
                 catch (Exception ex)
                 {
                     summary.Failed++;
-                    string clean2 = "Cannot write to the output folder: " + CleanError(ex.Message);
-                    if (summary.FirstError == null) summary.FirstError = clean2;
-                    ReportFailure(progress, item, clean2, completedBefore, summary);
+                    string folderError = "Cannot write to the output folder: " + CleanError(ex.Message);
+                    if (summary.FirstError == null) summary.FirstError = folderError;
+                    ReportFailure(progress, item, folderError, completedBefore, summary);
                     continue;
                 }
 
@@ -304,11 +304,11 @@ namespace VfcNxt
         {
             if (!string.IsNullOrEmpty(format.FixedFilter)) return format.FixedFilter;
 
-            int inputFps = 15;
+            int animationFps = 15;
             int animationHeight = 240;
-            if (quality <= 0) { inputFps = 15; animationHeight = 480; }
-            else if (quality == 1) { inputFps = 12; animationHeight = 360; }
-            else { inputFps = 10; animationHeight = 240; }
+            if (quality <= 0) { animationFps = 15; animationHeight = 480; }
+            else if (quality == 1) { animationFps = 12; animationHeight = 360; }
+            else { animationFps = 10; animationHeight = 240; }
 
             if (format.IsAnimation)
             {
@@ -318,8 +318,8 @@ namespace VfcNxt
                 // GIF splits the scaled frames: one branch builds a 256-colour palette, and the
                 // other is mapped through it with Bayer dithering.
                 if (format.Id == "gif")
-                    return "fps=" + inputFps.ToString() + ",scale=-2:" + height.ToString() + ":flags=lanczos,split[a][b];[a]palettegen=max_colors=256:stats_mode=full[p];[b][p]paletteuse=dither=bayer:bayer_scale=3";
-                return "fps=" + inputFps.ToString() + ",scale=-2:" + height.ToString() + ":flags=lanczos";
+                    return "fps=" + animationFps.ToString() + ",scale=-2:" + height.ToString() + ":flags=lanczos,split[a][b];[a]palettegen=max_colors=256:stats_mode=full[p];[b][p]paletteuse=dither=bayer:bayer_scale=3";
+                return "fps=" + animationFps.ToString() + ",scale=-2:" + height.ToString() + ":flags=lanczos";
             }
 
             // Non-animated formats only rescale. Returning null means no -vf argument is added.
@@ -360,13 +360,13 @@ namespace VfcNxt
             {
                 probe.HasVideo = true;
                 probe.CodecText = CleanCodec(videoMatch.Groups[1].Value);
-                int w;
-                int h2;
-                if (int.TryParse(videoMatch.Groups[2].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out w)
-                    && int.TryParse(videoMatch.Groups[3].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out h2))
+                int width;
+                int height;
+                if (int.TryParse(videoMatch.Groups[2].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out width)
+                    && int.TryParse(videoMatch.Groups[3].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out height))
                 {
-                    probe.Width = w;
-                    probe.Height = h2;
+                    probe.Width = width;
+                    probe.Height = height;
                 }
             }
 
