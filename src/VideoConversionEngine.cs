@@ -624,7 +624,6 @@ namespace VfcNxt
             private readonly int _completedBefore;
             private readonly int _total;
             private int _lastTick;
-            private int _lastPercent = -1;
 
             public ProgressThrottle(IProgress<VideoConversionUpdate> progress, int index, double duration, int completedBefore, int total)
             {
@@ -642,12 +641,10 @@ namespace VfcNxt
                 if (info.Done) percent = 100;
 
                 int now = Environment.TickCount;
-                if (!info.Done && now - _lastTick < 220 && percent == _lastPercent) return;
                 if (!info.Done && now - _lastTick < 220) return;
                 // Integer subtraction stays correct across Environment.TickCount wrap-around in
                 // the default unchecked context.
                 _lastTick = now;
-                _lastPercent = percent;
 
                 if (_progress != null) _progress.Report(new VideoConversionUpdate
                 {
