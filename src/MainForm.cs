@@ -471,10 +471,10 @@ internal sealed class MainForm : Form
 
         // Example at scale 1 and footer width 1040: the link starts at 852, the percent label at
         // 796, the bar at 652, and the status label gets width 590.
-        var scaleWidth = U(132f);
+        var barWidth = U(132f);
         var progressRight = _openFolderLink.Left - U(14f);
         _progressLabel.SetBounds(progressRight - U(42f), U(16f), U(42f), U(24f));
-        _overallBar.SetBounds(progressRight - U(42f) - U(12f) - scaleWidth, U(27f), scaleWidth, U(6f));
+        _overallBar.SetBounds(progressRight - U(42f) - U(12f) - barWidth, U(27f), barWidth, U(6f));
 
         var statusRight = _overallBar.Left - U(62f);
         _statusLabel.SetBounds(U(46f), U(16f), Math.Max(U(120f), statusRight), U(26f));
@@ -894,7 +894,7 @@ internal sealed class MainForm : Form
         _resolutionCombo.BeginUpdate();
         try
         {
-            var qualityIndex = _quality == null ? 1 : 1;
+            var qualityIndex = 1;
             for (var i = 0; i < VideoQualityPreset.All.Count; i++)
             {
                 if (ReferenceEquals(VideoQualityPreset.All[i], _quality))
@@ -967,18 +967,18 @@ internal sealed class MainForm : Form
             return;
         }
 
-        var fileName = ShortFormatName(_format);
+        var formatName = ShortFormatName(_format);
         var qualityName = ShortQualityName(_quality);
         // Fixed-size formats always report "Fixed size". A null resolution reads "Original".
         var resLabel = _format.HasFixedSize ? "Fixed size" : _resolution == null ? "Original" : _resolution.ShortLabel;
 
         var count = _items.Count;
-        _summaryLabel.Text = count.ToString() + (count == 1 ? " file" : " files") + "  ·  " + fileName + "  ·  " + qualityName + "  ·  " + resLabel;
+        _summaryLabel.Text = count.ToString() + (count == 1 ? " file" : " files") + "  ·  " + formatName + "  ·  " + qualityName + "  ·  " + resLabel;
         _queueCount.Text = count.ToString() + (count == 1 ? " file" : " files");
 
         if (!_isConverting)
         {
-            _convertButton.Text = "Convert to " + fileName;
+            _convertButton.Text = "Convert to " + formatName;
             _convertButton.Enabled = count > 0;
         }
     }
@@ -1365,7 +1365,6 @@ internal sealed class MainForm : Form
         _progressLabel.Text = _overallBar.Value + "%";
         // Warning colour for any failure or cancel, success colour only for a clean run.
         _overallBar.BarColor = summary.Failed > 0 || summary.WasCanceled ? Theme.Warning : Theme.Success;
-        _showOverall = true;
         LayoutFooter();
 
         // Fallback order for the folder link: the engine's last output folder, then the chosen
@@ -1384,8 +1383,7 @@ internal sealed class MainForm : Form
         }
 
         // The link is enabled only when the folder still exists on disk.
-        _openFolderLink.Enabled = !string.IsNullOrEmpty(_lastOutputFolder) && Directory.Exists(_lastOutputFolder);
-        SetOpenFolderEnabled(_openFolderLink.Enabled);
+        SetOpenFolderEnabled(!string.IsNullOrEmpty(_lastOutputFolder) && Directory.Exists(_lastOutputFolder));
 
         if (summary.WasCanceled)
         {
