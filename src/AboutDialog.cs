@@ -107,12 +107,12 @@ namespace VfcNxt
             header.Controls.Add(tagline);
 
             // Body - owner headline
-            Label section1 = Section("DEVELOPED & PUBLISHED BY");
+            Label ownerSection = Section("DEVELOPED & PUBLISHED BY");
             // Body coordinates are relative to the body panel, not the form.
-            section1.SetBounds(U(28), U(14), U(624), U(16));
+            ownerSection.SetBounds(U(28), U(14), U(624), U(16));
             // TextLabel gives every label a white background, so labels placed on the body are
             // reset to the body colour.
-            section1.BackColor = Theme.Background;
+            ownerSection.BackColor = Theme.Background;
             Label company = TextLabel(
                 "Contoso Tech – Computer and network services",
                 Theme.Semibold(11.5f), Theme.TextPrimary);
@@ -124,7 +124,7 @@ namespace VfcNxt
             since.SetBounds(U(28), U(56), U(624), U(18));
             since.BackColor = Theme.Background;
 
-            body.Controls.Add(section1);
+            body.Controls.Add(ownerSection);
             body.Controls.Add(company);
             body.Controls.Add(since);
 
@@ -148,9 +148,9 @@ namespace VfcNxt
             AddRightDetails(right);
             body.Controls.Add(right);
 
-            Label section2 = Section("PRODUCT & RUNTIME");
-            section2.SetBounds(U(28), U(326), U(624), U(16));
-            section2.BackColor = Theme.Background;
+            Label productSection = Section("PRODUCT & RUNTIME");
+            productSection.SetBounds(U(28), U(326), U(624), U(16));
+            productSection.BackColor = Theme.Background;
             Label product = TextLabel(
                 "VFC NXT - Video File Converter  ·  Version 1.0.0 (64-bit)",
                 Theme.Font(8.9f), Theme.TextPrimary);
@@ -172,7 +172,7 @@ namespace VfcNxt
             description.SetBounds(U(28), U(420), U(624), U(18));
             description.BackColor = Theme.Background;
 
-            body.Controls.Add(section2);
+            body.Controls.Add(productSection);
             body.Controls.Add(product);
             body.Controls.Add(runtime);
             body.Controls.Add(copyright);
@@ -213,18 +213,18 @@ namespace VfcNxt
             // plus 8 (62).
             int x = U(16);
             int y = U(12);
-            Label lHead = Section("HEAD OFFICE");
-            lHead.SetBounds(x, y, card.Width - U(32), U(14));
-            card.Controls.Add(lHead);
+            Label headSection = Section("HEAD OFFICE");
+            headSection.SetBounds(x, y, card.Width - U(32), U(14));
+            card.Controls.Add(headSection);
             y += U(19);
             Label head = Body(
                 "Example Street 1\n000 00 Sample Town, Athens\nGreece");
             head.SetBounds(x, y, card.Width - U(32), U(54));
             card.Controls.Add(head);
             y += U(62);
-            Label lCorfu = Section("CORFU BRANCH");
-            lCorfu.SetBounds(x, y, card.Width - U(32), U(14));
-            card.Controls.Add(lCorfu);
+            Label corfuSection = Section("CORFU BRANCH");
+            corfuSection.SetBounds(x, y, card.Width - U(32), U(14));
+            card.Controls.Add(corfuSection);
             y += U(19);
             Label corfu = Body(
                 "Example Road 2\n000 00 Sample Village, Corfu\nGreece");
@@ -238,9 +238,9 @@ namespace VfcNxt
             // pixels. Any taller block or extra line would run past the card's bottom.
             int x = U(16);
             int y = U(12);
-            Label lContact = Section("CONTACT");
-            lContact.SetBounds(x, y, card.Width - U(32), U(14));
-            card.Controls.Add(lContact);
+            Label contactSection = Section("CONTACT");
+            contactSection.SetBounds(x, y, card.Width - U(32), U(14));
+            card.Controls.Add(contactSection);
             y += U(19);
             Label contact = Body(
                 "+30 000 000 0000  (Athens)\n" +
@@ -251,9 +251,9 @@ namespace VfcNxt
             contact.SetBounds(x, y, card.Width - U(32), U(82));
             card.Controls.Add(contact);
             y += U(91);
-            Label lLegal = Section("LEGAL & TAX");
-            lLegal.SetBounds(x, y, card.Width - U(32), U(14));
-            card.Controls.Add(lLegal);
+            Label legalSection = Section("LEGAL & TAX");
+            legalSection.SetBounds(x, y, card.Width - U(32), U(14));
+            card.Controls.Add(legalSection);
             y += U(19);
             Label legal = Body(
                 "Manager: Jane Doe\n" +
